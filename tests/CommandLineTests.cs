@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -7,14 +6,18 @@ public class CommandLineTests
     [Fact]
     public void CheckWithoutToolbagExitsOneAndWritesTheError()
     {
-        string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
-        string error = Path.Combine(Path.GetDirectoryName(typeof(Engine).Assembly.Location), "安装错误.txt");
+        string error = Path.Combine(Host.Program, "安装错误.txt");
         File.Delete(error);
-        using (Process process = Process.Start(new ProcessStartInfo("mono", "Package.exe --check \"" + folder + "\"") { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(error) }))
-        {
-            process.WaitForExit();
-            Assert.Equal(1, process.ExitCode);
-        }
+        Assert.Equal(1, Host.Run(null, "--check", Host.NewFolder()));
         Assert.Contains("没有找到 toolbag.exe", File.ReadAllText(error));
+    }
+
+    [Theory]
+    [InlineData("modern")]
+    [InlineData("legacy-a")]
+    [InlineData("legacy-b")]
+    public void CheckPassesOnEachLayout(string layout)
+    {
+        Assert.Equal(0, Host.Run(null, "--check", Host.Root(layout)));
     }
 }

@@ -1,0 +1,29 @@
+using System.Diagnostics;
+using System.IO;
+
+// The child processes share one error file beside the program, so tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// Makes stand-in Toolbag folders and runs Package.exe as a child process, as a user would.
+/// </summary>
+static class Host
+{
+    public static readonly string Program = Path.GetDirectoryName(typeof(Engine).Assembly.Location);
+
+    public static string NewFolder() { return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tb-" + Path.GetRandomFileName())).FullName; }
+
+    public static string Root(string layout) { string root = NewFolder(); StandIn.Write(root, layout); return root; }
+
+    public static string Font(string root, string name) { return Path.Combine(root, "data", "gui", "font", name); }
+
+    /// <summary>
+    /// Runs Package.exe with the arguments, with HOME set to home when given, and returns its exit code.
+    /// </summary>
+    public static int Run(string home, params string[] args)
+    {
+        ProcessStartInfo start = new ProcessStartInfo("mono", "Package.exe \"" + string.Join("\" \"", args) + "\"") { UseShellExecute = false, WorkingDirectory = Program };
+        if (home != null) start.EnvironmentVariables["HOME"] = home;
+        using (Process process = Process.Start(start)) { process.WaitForExit(); return process.ExitCode; }
+    }
+}
