@@ -9,7 +9,7 @@ using System.IO;
 /// </summary>
 static class Host
 {
-    public static readonly string Program = Path.GetDirectoryName(typeof(Engine).Assembly.Location);
+    public static readonly string Program = System.AppDomain.CurrentDomain.BaseDirectory;
 
     public static string NewFolder() { return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tb-" + Path.GetRandomFileName())).FullName; }
 

@@ -383,8 +383,8 @@ public static class Engine
     static string[] Shortcuts()
     {
         // The shortcuts that Integration creates itself: one on the user's desktop and one in the
-        // user's Programs menu.
-        return new[]{Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"游塑汉化 · Toolbag 5.lnk"),Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),"游塑汉化 · Toolbag 5.lnk")};
+        // user's Programs menu. One whose special folder is empty on this system is left out.
+        return Array.FindAll(new[]{Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"游塑汉化 · Toolbag 5.lnk"),Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),"游塑汉化 · Toolbag 5.lnk")},path=>Path.GetDirectoryName(path).Length>0);
     }
     static string[] ShortcutFolders()
     {
@@ -526,10 +526,10 @@ public static class Engine
         if(!doc.Root.HasElements)File.Delete(recordPath);else Atomic(recordPath,Encoding.UTF8.GetBytes(doc.ToString()));
     }
     /// <summary>
-    /// Creates the WScript.Shell COM object through its ProgID and returns it for late-bound use
-    /// through dynamic.
+    /// Creates the WScript.Shell COM object through its ProgID, with Visual Basic's CreateObject,
+    /// and returns it for late-bound use through dynamic.
     /// </summary>
-    static object Shell(){return Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));}
+    static object Shell(){return Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");}
     static void Integration(string root)
     {
         string folder=Folder(root),starter=Path.Combine(folder,"BradeRioStart.exe");
