@@ -12,6 +12,11 @@ public class CommandLineTests
         File.Delete(error);
         Assert.Equal(1, Host.Run(null, "--check", Host.NewFolder()));
         Assert.Contains("没有找到 toolbag.exe", File.ReadAllText(error));
+        // An error file that cannot be written (here a folder stands in its place) still gives exit code 1.
+        File.Delete(error);
+        Directory.CreateDirectory(error);
+        try { Assert.Equal(1, Host.Run(null, "--check", Host.NewFolder())); }
+        finally { Directory.Delete(error); }
     }
 
     [Theory]

@@ -18,12 +18,13 @@ static class Host
     public static string Font(string root, string name) { return Path.Combine(root, "data", "gui", "font", name); }
 
     /// <summary>
-    /// Runs Package.exe with the arguments, with HOME set to home when given, and returns its exit code.
+    /// Runs Package.exe with the arguments, with HOME set to home when given, and returns its exit code;
+    /// -1 when Mono reports an unhandled exception, whose exit code is also 1.
     /// </summary>
     public static int Run(string home, params string[] args)
     {
-        ProcessStartInfo start = new ProcessStartInfo("mono", "Package.exe \"" + string.Join("\" \"", args) + "\"") { UseShellExecute = false, WorkingDirectory = Program };
+        ProcessStartInfo start = new ProcessStartInfo("mono", "Package.exe \"" + string.Join("\" \"", args) + "\"") { UseShellExecute = false, WorkingDirectory = Program, RedirectStandardError = true };
         if (home != null) start.EnvironmentVariables["HOME"] = home;
-        using (Process process = Process.Start(start)) { process.WaitForExit(); return process.ExitCode; }
+        using (Process process = Process.Start(start)) { bool crashed = process.StandardError.ReadToEnd().Contains("Unhandled Exception"); process.WaitForExit(); return crashed ? -1 : process.ExitCode; }
     }
 }

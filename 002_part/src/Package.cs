@@ -69,14 +69,14 @@ internal class Package : Form
         if (args.Length==2 && (args[0]=="--install" || args[0]=="--restore" || args[0]=="--check"))
         {
             // Returns 0 on success and 1 on any exception, after writing the exception's full text
-            // as UTF-8 beside the installer; an IOException while writing is swallowed so the exit
-            // code still comes back.
+            // as UTF-8 beside the installer; an IOException or a denied access while writing is
+            // swallowed so the exit code still comes back.
             try {
                 if (args[0]=="--install") Engine.Install(args[1],true);
                 else if (args[0]=="--restore") Engine.Restore(args[1],true);
                 else Engine.Validate(args[1]); return 0;
             }
-            catch (Exception ex) { try { File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"安装错误.txt"), ex.ToString(), Encoding.UTF8); } catch (IOException) {} return 1; }
+            catch (Exception ex) { try { File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"安装错误.txt"), ex.ToString(), Encoding.UTF8); } catch (IOException) {} catch (UnauthorizedAccessException) {} return 1; }
         }
         Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
         var form=new Package();

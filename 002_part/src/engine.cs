@@ -481,8 +481,9 @@ public static class Engine
                 // by Atomic. The probe is deleted in all cases.
                 File.WriteAllBytes(probe,before);
                 dynamic link=shell.CreateShortcut(probe);link.TargetPath=starter;
-                // Preserve Toolbag's resource icon even when this template shortcut does not define one explicitly.
-                if(string.IsNullOrEmpty((string)link.IconLocation))link.IconLocation=toolbag+",0";link.Save();
+                // Preserve Toolbag's resource icon even when this template shortcut does not define one
+                // explicitly; the shell reports an unset icon as ",0", a location with no file.
+                if(string.IsNullOrEmpty(((string)link.IconLocation)?.Split(',')[0]))link.IconLocation=toolbag+",0";link.Save();
                 bytes=File.ReadAllBytes(probe);installedHash=Hash(probe);
             }
             finally{if(File.Exists(probe))File.Delete(probe);}

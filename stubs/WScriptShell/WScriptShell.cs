@@ -1,7 +1,8 @@
 /*
  * Stand-in for the Windows shell's shortcut object (ProgID WScript.Shell), which this machine
  * lacks; it writes no real .lnk files. It has only the members Engine calls. A shortcut is kept as
- * UTF-8 text, one "Name=value" line for each of its four values.
+ * UTF-8 text, one "Name=value" line for each of its four values; an unset icon reads ",0", as the
+ * shell reports it.
  */
 using System.Collections.Generic;
 using System.IO;
@@ -17,7 +18,7 @@ public class WshShell
 public class WshShortcut
 {
     readonly string path;
-    readonly Dictionary<string, string> values = new Dictionary<string, string> { { "TargetPath", "" }, { "IconLocation", "" }, { "WorkingDirectory", "" }, { "Description", "" } };
+    readonly Dictionary<string, string> values = new Dictionary<string, string> { { "TargetPath", "" }, { "IconLocation", ",0" }, { "WorkingDirectory", "" }, { "Description", "" } };
 
     /// <summary>
     /// Reads the shortcut at path when there is one; a file that is not in this form throws
