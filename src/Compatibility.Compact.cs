@@ -100,11 +100,11 @@ public static class Compatibility
     static void Fail(string reason) { throw new IOException("此 Toolbag 的文字模块尚未通过兼容检查：" + reason + "。未修改软件，请使用适配此版本的星译汉化。"); }
     static FileVersionInfo Info(string exe) {
         if (!File.Exists(exe)) throw new IOException("没有找到 toolbag.exe，请选择 Toolbag 的安装目录。");
-        var x=FileVersionInfo.GetVersionInfo(exe);
-        if (x.FileMajorPart!=5 || x.FileMinorPart!=0 || !string.Equals(x.ProductName,"Marmoset Toolbag",StringComparison.OrdinalIgnoreCase)) throw new IOException("请选择 Marmoset Toolbag 5.0 系列的 Windows 64 位版本。");
-        return x;
+        var info=FileVersionInfo.GetVersionInfo(exe);
+        if (info.FileMajorPart!=5 || info.FileMinorPart!=0 || !string.Equals(info.ProductName,"Marmoset Toolbag",StringComparison.OrdinalIgnoreCase)) throw new IOException("请选择 Marmoset Toolbag 5.0 系列的 Windows 64 位版本。");
+        return info;
     }
-    public static string Version(string exe) { var x=Info(exe); return x.FileMajorPart+"."+x.FileMinorPart+"."+x.FileBuildPart+"."+x.FilePrivatePart; }
+    public static string Version(string exe) { var info=Info(exe); return info.FileMajorPart+"."+info.FileMinorPart+"."+info.FileBuildPart+"."+info.FilePrivatePart; }
     /// <summary>
     /// Returns the RVA of the one match in executable sections' raw data, or 0 if none; a second
     /// match, or a match that is no recorded function start, fails. index only numbers messages.
@@ -125,10 +125,10 @@ public static class Compatibility
         }
         if(count==0) return 0; if(!image.Functions.Contains(result)) Fail("文字函数 "+(index+1)+" 不在有效函数起点"); return result;
     }
-    static void Relation(Image image, uint b, uint measure) {
+    static void Relation(Image image, uint draw, uint measure) {
         // The 0xE8 relative calls at offset 39 of function 1 and offset 120 of function 2 must
         // resolve to the same target; Profile runs this for the first set only.
-        uint ca=b+39, cb=measure+120; if(!image.Executable(ca,5) || !image.Executable(cb,5) || image.Bytes[image.Offset(ca,5)]!=0xE8 || image.Bytes[image.Offset(cb,5)]!=0xE8 || image.Target(ca,1,5)!=image.Target(cb,1,5)) Fail("文字绘制与测量函数的调用关系不匹配");
+        uint drawCall=draw+39, measureCall=measure+120; if(!image.Executable(drawCall,5) || !image.Executable(measureCall,5) || image.Bytes[image.Offset(drawCall,5)]!=0xE8 || image.Bytes[image.Offset(measureCall,5)]!=0xE8 || image.Target(drawCall,1,5)!=image.Target(measureCall,1,5)) Fail("文字绘制与测量函数的调用关系不匹配");
     }
     static void TextRelation(Image image,uint[] targets) {
         // Searches non-executable sections for the type name, starting 16 bytes in so the record
@@ -188,12 +188,12 @@ public static class Compatibility
             for(int i=0;i<3;i++) {
                 // Bytes copied from each function start: 16, 16 and 21 for the first set, 16, 14
                 // and 15 for the others.
-                int expected=pattern==0?(i==2?21:16):(i==0?16:(i==1?14:15)); uint rva=found[i];
+                int size=pattern==0?(i==2?21:16):(i==0?16:(i==1?14:15)); uint rva=found[i];
                 // Functions 0 and 1 follow the displacement at offset 5, ending at 9, to a target
                 // whose first byte must be 0xC3; function 2 writes 0 for offset, end and target.
-                uint measure=0; if(i<2) { measure=image.Target(rva,5,9); if(image.Bytes[image.Offset(measure,1)]!=0xC3) Fail("文字函数的空值分支不正确"); }
-                byte[] opening=new byte[32]; Buffer.BlockCopy(image.Bytes,(int)image.Offset(rva,(uint)expected),opening,0,expected);
-                writer.Write(rva); writer.Write((uint)expected); writer.Write(opening); writer.Write(i==2?0U:5U); writer.Write(i==2?0U:9U); writer.Write(measure);
+                uint branch=0; if(i<2) { branch=image.Target(rva,5,9); if(image.Bytes[image.Offset(branch,1)]!=0xC3) Fail("文字函数的空值分支不正确"); }
+                byte[] opening=new byte[32]; Buffer.BlockCopy(image.Bytes,(int)image.Offset(rva,(uint)size),opening,0,size);
+                writer.Write(rva); writer.Write((uint)size); writer.Write(opening); writer.Write(i==2?0U:5U); writer.Write(i==2?0U:9U); writer.Write(branch);
             }
             writer.Flush(); return stream.ToArray();
         }

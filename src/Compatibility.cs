@@ -63,14 +63,14 @@ public static class Compatibility
             Need(table, count * 40);
             for (uint i = 0; i < count; i++)
             {
-                uint raw = table + i * 40;
+                uint header = table + i * 40;
                 Section section = new Section()
                 {
-                    VirtualSize = U32(raw + 8),
-                    Rva = U32(raw + 12),
-                    Size = U32(raw + 16),
-                    Raw = U32(raw + 20),
-                    Flags = U32(raw + 36)
+                    VirtualSize = U32(header + 8),
+                    Rva = U32(header + 12),
+                    Size = U32(header + 16),
+                    Raw = U32(header + 20),
+                    Flags = U32(header + 36)
                 };
                 Need(section.Raw, section.Size);
                 // The virtual extent uses the larger of the raw and virtual sizes, and the sum is
@@ -241,10 +241,10 @@ public static class Compatibility
     /// Runs for the Modern layout only. The E8 at offset 39 of function 1's signature and a call at
     /// offset 120 of function 2 must both be 5-byte rel32 calls that reach the same callee.
     /// </summary>
-    static void Relation(Image image, uint b, uint measure)
+    static void Relation(Image image, uint draw, uint measure)
     {
-        uint bc = b + 39, mc = measure + 120;
-        if (!(image.Executable(bc, 5) && image.Executable(mc, 5) && image.Bytes[image.Offset(bc, 5)] == 0xE8 && image.Bytes[image.Offset(mc, 5)] == 0xE8 && image.Target(bc, 1, 5) == image.Target(mc, 1, 5)))
+        uint drawCall = draw + 39, measureCall = measure + 120;
+        if (!(image.Executable(drawCall, 5) && image.Executable(measureCall, 5) && image.Bytes[image.Offset(drawCall, 5)] == 0xE8 && image.Bytes[image.Offset(measureCall, 5)] == 0xE8 && image.Target(drawCall, 1, 5) == image.Target(measureCall, 1, 5)))
             Fail("文字绘制与测量函数的调用关系不匹配");
     }
 
@@ -281,7 +281,7 @@ public static class Compatibility
             for (uint a = s.Raw; a <= s.Raw + s.Size - 24; a += 4)
                 if (image.U32(a) == 1 && image.U32(a + 4) == 0 && image.U32(a + 12) == rtti && image.U32(a + 20) == s.Rva + a - s.Raw) locators.Add(image.Base + s.Rva + a - s.Raw);
         }
-        HashSet<uint> published = new HashSet<uint>();
+        HashSet<uint> owners = new HashSet<uint>();
         foreach (Section s in image.Sections)
         {
             if ((s.Flags & 0x20000000) != 0 || s.Size < 16) continue;
@@ -298,26 +298,26 @@ public static class Compatibility
                     if (address < image.Base || address - image.Base >= image.Size) break;
                     uint target = (uint)(address - image.Base);
                     if (!image.Executable(target, 1)) break;
-                    uint thunkEnd;
+                    uint end;
                     // A slot with no exception entry, or whose function is longer than 0x4000
                     // bytes, is skipped without ending the table.
-                    if (!image.Ends.TryGetValue(target, out thunkEnd) || thunkEnd - target > 0x4000)
+                    if (!image.Ends.TryGetValue(target, out end) || end - target > 0x4000)
                         continue;
-                    uint p = image.Offset(target, thunkEnd - target);
+                    uint p = image.Offset(target, end - target);
                     int found = 0;
                     // Every E8 byte is treated as a call. Bit j is set when it reaches function j,
                     // so 7 means all three are called.
-                    for (uint i = 0; i + 5 <= thunkEnd - target; i++)
+                    for (uint i = 0; i + 5 <= end - target; i++)
                     {
                         if (image.Bytes[p + i] != 0xE8) continue;
                         long call = (long)target + i + 5 + BitConverter.ToInt32(image.Bytes, (int)(p + i) + 1);
                         for (int j = 0; j < 3; j++) if (call == targets[j]) found |= 1 << j;
                     }
-                    if (found == 7) published.Add(target);
+                    if (found == 7) owners.Add(target);
                 }
             }
         }
-        if (published.Count != 1) Fail("文字类型的绘制与测量调用关系不匹配");
+        if (owners.Count != 1) Fail("文字类型的绘制与测量调用关系不匹配");
     }
 
     /// <summary>
@@ -367,12 +367,12 @@ public static class Compatibility
                 // All of them fit the 32-byte buffer.
                 uint size = pickedProfile == 0 ? (i == 2 ? 21u : 16u) : (i == 0 ? 16u : (i == 1 ? 14u : 15u));
                 uint at = picked[i];
-                uint call = 0;
+                uint branch = 0;
                 if (i < 2)
                 {
-                    call = image.Target(at, 5, 9);
+                    branch = image.Target(at, 5, 9);
                     // The jz taken when the second argument is zero must land on a ret (0xC3).
-                    if (image.Bytes[image.Offset(call, 1)] != 0xC3) Fail("文字函数的空值分支不正确");
+                    if (image.Bytes[image.Offset(branch, 1)] != 0xC3) Fail("文字函数的空值分支不正确");
                 }
                 byte[] bytes = new byte[32];
                 Buffer.BlockCopy(image.Bytes, (int)image.Offset(at, size), bytes, 0, (int)size);
@@ -382,7 +382,7 @@ public static class Compatibility
                 // Constant 0 converts to uint here, so every field is written as 4 bytes.
                 writer.Write(i == 2 ? 0 : 5u);
                 writer.Write(i == 2 ? 0 : 9u);
-                writer.Write(call);
+                writer.Write(branch);
             }
             writer.Flush();
             return capture.ToArray();
