@@ -89,7 +89,7 @@ public static class Engine
             long max=latin?8388608:167772160;if(f.Length<16384||f.Length>max)throw new IOException("字体格式或大小不匹配，请先恢复软件自带字体："+Path.GetFileName(path));
             // All 16 header bytes must be read. Bytes 0–3 must spell "guls", bytes 8–10 "fnt", and
             // byte 11 must be zero; the other header bytes are not checked here.
-            byte[] h=new byte[16];if(f.Read(h,0,16)!=16||h[0]!=(byte)'g'||h[1]!=(byte)'u'||h[2]!=(byte)'l'||h[3]!=(byte)'s'||h[8]!=(byte)'f'||h[9]!=(byte)'n'||h[10]!=(byte)'t'||h[11]!=0)throw new IOException("无法识别 Toolbag 自带字体："+Path.GetFileName(path));
+            byte[] header=new byte[16];if(f.Read(header,0,16)!=16||header[0]!=(byte)'g'||header[1]!=(byte)'u'||header[2]!=(byte)'l'||header[3]!=(byte)'s'||header[8]!=(byte)'f'||header[9]!=(byte)'n'||header[10]!=(byte)'t'||header[11]!=0)throw new IOException("无法识别 Toolbag 自带字体："+Path.GetFileName(path));
         }
     }
     /// <summary>
@@ -322,9 +322,7 @@ public static class Engine
         // write adds a path to changed only after Atomic succeeds, so changed lists exactly the
         // files already written, in order.
         List<string> changed=new List<string>();Action<string,byte[]> write=delegate(string path,byte[] bytes){Atomic(path,bytes);changed.Add(path);};
-        // createdFolder is true when the folder already existed. The rollback removes the folder
-        // only when this is false and the folder is empty.
-        bool createdFolder=Directory.Exists(folder);Directory.CreateDirectory(folder);
+        bool folderExisted=Directory.Exists(folder);Directory.CreateDirectory(folder);
         try
         {
             // Original fonts go into their backups before any font is overwritten. Payloads and
@@ -364,7 +362,7 @@ public static class Engine
                 RollbackFile(path,preflight[path],errors);
             }
             // The folder is removed only if it did not exist before the run and is now empty.
-            try{if(!createdFolder&&Directory.Exists(folder)&&Directory.GetFileSystemEntries(folder).Length==0)Directory.Delete(folder);}catch(Exception cleanup){errors.Add(new IOException("未能清理安装目录："+folder,cleanup));}
+            try{if(!folderExisted&&Directory.Exists(folder)&&Directory.GetFileSystemEntries(folder).Length==0)Directory.Delete(folder);}catch(Exception cleanup){errors.Add(new IOException("未能清理安装目录："+folder,cleanup));}
             if(errors.Count>0)
             {
                 StringBuilder message=new StringBuilder("安装未完成，部分文件未能恢复。请保留汉化目录中的字体备份，并检查以下路径：");
@@ -614,7 +612,7 @@ public static class Engine
         {
             List<Exception> errors=new List<Exception>();
             HashSet<string> replacedFonts=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach(FontRecord font in fonts){string target=Font(root,font.Name);replacedFonts.Add(target);}
+            foreach(FontRecord font in fonts)replacedFonts.Add(Font(root,font.Name));
             // Non-font changes are undone newest first, recreating deleted payloads, backups and
             // the record from their captured bytes.
             for(int i=changed.Count-1;i>=0;i--)if(!replacedFonts.Contains(changed[i]))RollbackFile(changed[i],operations[changed[i]],errors);
